@@ -56,7 +56,7 @@ namespace StardewValley
         public static void RegisterCommand(string name, EventCommandDelegate action) => commands[name] = action;
         public static void RegisterCommandAlias(string alias, string commandName) => aliases[alias] = commandName;
         public static void RegisterPrecondition(string name, EventPreconditionDelegate action) => preconditions[name] = action;
-        public static bool HasCommand(string name) => commands.ContainsKey(aliases.GetValueOrDefault(name, name));
+        public static bool HasCommand(string name) => commands.ContainsKey(name) || aliases.ContainsKey(name);
         public static bool HasPrecondition(string name) => preconditions.ContainsKey(name);
 
         public static bool CheckPrecondition(GameLocation location, string eventId, string precondition)
