@@ -221,6 +221,8 @@ internal sealed class ModEntry : Mod
 		Event.RegisterCommand("ifChar", Commands.DoIfChar);
 		Event.RegisterCommand("ifMod", Commands.DoIfMod);
 		Event.RegisterCommand("ifRandom", Commands.DoIfRandom);
+		Event.RegisterCommand("ifItem", Commands.DoIfItem);
+		Event.RegisterCommand("ifFlag", Commands.DoIfFlag);
 		
 		Event.RegisterCommand("addAnswer", Commands.DoAddAnswer);
 		Event.RegisterCommand("dynamicQuestion", Commands.DoDynamicQuestion);
@@ -229,6 +231,12 @@ internal sealed class ModEntry : Mod
 		
 		Event.RegisterCommand("gotoEvent", Commands.DoGotoEvent);
 		Event.RegisterCommand("setGotoEvent", Commands.DoSetGotoEvent);
+		Event.RegisterCommand("addRandomEvent", Commands.DoAddRandomEvent);
+		Event.RegisterCommand("clearRandomEvent", Commands.DoClearRandomEvent);
+		Event.RegisterCommand("switchRandomEvent", Commands.DoSwitchRandomEvent);
+		Event.RegisterCommand("speakRandom", Commands.DoSpeakRandom);
+		Event.RegisterCommand("tempActor", Commands.DoTempActor);
+		Event.RegisterCommand("openAllDoors", Commands.DoOpenAllDoors);
 		
 		Event.RegisterCommand("spriteObject", Commands.DoSpriteObject);
 		Event.RegisterCommandAlias("addTemporaryAnimatedSpriteObject", "spriteObject");
@@ -259,6 +267,8 @@ internal sealed class ModEntry : Mod
 		
 		Event.RegisterCommand("puppet", Commands.DoPuppet);
 		Event.RegisterCommand("puppetPosition", Commands.DoPuppetPosition);
+		Event.RegisterCommand("puppetDefinePosition", Commands.DoPuppetDefinePosition);
+		Event.RegisterCommand("puppetPositionName", Commands.DoPuppetPositionName);
 		Event.RegisterCommand("puppetFrame", Commands.DoPuppetFrame);
 		Event.RegisterCommand("puppetAnimate", Commands.DoPuppetAnimate);
 		Event.RegisterCommand("puppetFlip", Commands.DoPuppetFlip);

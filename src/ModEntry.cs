@@ -32,7 +32,7 @@ namespace StardewCGEvents
         public static bool transparent = false;
         static int timeBetweenFrames = 100;
         static int loops = -1;
-        static bool progressEventWhenAnimationDone = false;
+        internal static bool progressEventWhenAnimationDone = false;
 
         public static bool allowClosingCGThroughInput = false;
 

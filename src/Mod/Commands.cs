@@ -841,7 +841,7 @@ namespace StardewCGEvents
 
             int stack;
             int commandStart = 2;
-            if (ArgUtility.TryGetOptionalInt(args, 2, out stack, out var error))
+            if (ArgUtility.TryGetOptionalInt(args, 2, out stack, out var error, 1))
                 commandStart++;
 
             if(!ItemRegistry.IsQualifiedItemId(itemId))
@@ -1879,6 +1879,7 @@ namespace StardewCGEvents
                 Monitor.Log($"Bad fade parameter '{args[1]}', must be a valid floating point number: {@event.GetCurrentCommand()} in DoVN()", LogLevel.Error);
             else
                 CGManager.SetStartingFade(fadeTime);
+            @event.CurrentCommand++;
         }
 
         /* Shows a CG */
@@ -2139,6 +2140,9 @@ namespace StardewCGEvents
         internal static void DoCGAnimation(Event @event, string[] args, EventContext context)
         {
             // Usage: CGAnimation opacity 1 toOpacity 0 over 2000ms flip false
+
+            // A waiting animation is still playing; StopAnimation moves the event on when its loops end
+            if (CGManager.animating && CGManager.progressEventWhenAnimationDone) return;
 
             // Animate this speed, and how long it will last
             CGManager.CGAnimationArgs newAnimationArgs = CGManager.GetCGAnimationArgs(@event.GetCurrentCommand());
