@@ -84,6 +84,10 @@ namespace StardewCGEvents
             this.endFrame = endFrame;
             numberOfLoops = 0;
             loopsGoal = loops;
+            frameIndex = 0;
+            animationTimer = 0;
+            frame = frames[0];
+            UpdateSource();
         }
 
         public void StartPosition(float _x, float _y, float time)
@@ -159,7 +163,7 @@ namespace StardewCGEvents
                     numberOfLoops++;
                     if (loopsGoal != -1 && numberOfLoops >= loopsGoal)
                     {
-                        displayScale = baseScale;
+                        UpdateScreenPosition();
                         animating = false;
                         frame = endFrame;
                         UpdateSource();

@@ -215,7 +215,7 @@ internal static class PuppetManager {
 		puppet.moving = true;
 	}
 
-	public static float InvLerp(double a, double b, double v) => (float)((v - a) / (b - a));
+	public static float InvLerp(double a, double b, double v) => Math.Min(1f, (float)((v - a) / (b - a)));
 
 	public static void DrawPuppets(SpriteBatch b) {
 		foreach (var p in puppetList) {
@@ -230,5 +230,6 @@ internal static class PuppetManager {
 			return;
 		}
 		puppet.baseScale = scale;
+		puppet.UpdateScreenPosition();
 	}
 }
