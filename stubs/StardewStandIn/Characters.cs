@@ -137,6 +137,7 @@ namespace StardewValley
     {
         public AnimatedSprite Sprite { get; set; } = new();
         public GameLocation currentLocation;
+        public Vector2 Position;
         public bool isMoving;
 
         public void Halt() => isMoving = false;

@@ -10,7 +10,7 @@ namespace StardewValley
 {
     public class SaveGame
     {
-        public class NpcData { public string Name, Location, Sprite, Appearance, Gender = "Female"; }
+        public class NpcData { public string Name, Location, Sprite, Appearance, Gender = "Female"; public int[] Tile; }
         public class FriendshipData { public int Points; public bool Dating; }
         public class DateData { public int Year = 1; public string Season = "spring"; public int Day = 1; }
         public class ItemData { public string Id; public int Stack = 1; }
@@ -91,6 +91,7 @@ namespace StardewValley
             {
                 var npc = new NPC { Name = n.Name, LastAppearanceId = n.Appearance, Gender = Enum.Parse<Gender>(n.Gender, true) };
                 npc.currentLocation = n.Location == null ? null : Game1.getLocationFromName(n.Location);
+                npc.Position = n.Tile == null ? Vector2.Zero : new Vector2(n.Tile[0], n.Tile[1]) * 64f;
                 if (n.Sprite != null && Game1.content.DoesAssetExist<Texture2D>(n.Sprite))
                     npc.Sprite.Texture = Game1.content.Load<Texture2D>(n.Sprite);
                 Game1.characters.Add(npc);

@@ -67,6 +67,15 @@ namespace StardewValley
         {
             foreach (var sprite in TemporarySprites)
                 sprite.draw(b);
+            // The event's actors here: frame CurrentFrame of 16x32 cells in their sprite, at Position, flipped if flip.
+            foreach (var npc in Game1.CurrentEvent?.actors ?? new())
+            {
+                if (npc.currentLocation != this || npc.Sprite.Texture is not { } texture)
+                    continue;
+                int perRow = Math.Max(1, texture.Width / 16), frame = npc.Sprite.CurrentFrame;
+                var at = npc.Position - new Vector2(Game1.viewport.X, Game1.viewport.Y);
+                b.Draw(texture, at, new Rectangle(frame % perRow * 16, frame / perRow * 32, 16, 32), Color.White, 0f, Vector2.Zero, 4f, npc.flip ? SpriteEffects.FlipHorizontally : SpriteEffects.None, 0f);
+            }
         }
     }
 
