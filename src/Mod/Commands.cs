@@ -1354,7 +1354,7 @@ namespace StardewCGEvents
             else
             {
                 Monitor.Log("Flag " + key + " does not exist.", LogLevel.Trace);
-                @event.CurrentCommand++;
+                EvaluateIfResult(false, commandNumArgs);
             }
         }
 
@@ -1847,7 +1847,7 @@ namespace StardewCGEvents
             // as well since we're inserting instead of going 1, 2, 3 and inserting 1 before 2 etc).
 
             // This way we push in new commands to the CurrentEvent.eventCommands and you can loop it too, useful for making command categories!
-            for (int i = 0; i < loops; i++)
+            for (int i = loops - 1; i >= 0; i--)
             {
                 // Go through the functions commands
                 string[] commandsReversed = new List<string>(commands).ToArray();
