@@ -192,6 +192,8 @@ namespace StardewValley
                     exitEvent();
                     break;
                 default:
+                    if (name != ArgUtility.Get(args, 0, ""))
+                        Console.WriteLine($"[game] {args[0]} runs {name}");
                     CurrentCommand++;
                     break;
             }
