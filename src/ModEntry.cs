@@ -537,7 +537,7 @@ namespace StardewCGEvents
                 this.color = color;
                 this.scale = scale;
                 if (opacity != 1)
-                    this.color.A = (byte)(opacity * 255);
+                    this.color *= opacity;
                 this.flatColour = flatColour;
             }
         }
@@ -754,7 +754,7 @@ namespace StardewCGEvents
 
         public static CGAnimationArgs GetCGAnimationArgs(string command)
         {
-            var anim = command.Split(new char[] { '(', ')' })[1].Trim().Split(new char[] { ' ', ';', ',' }); // command( a1, a2, a3) trim rest and splitting along space, ;, or ,
+            var anim = command.Split(new char[] { '(', ')' })[1].Trim().Split(new char[] { ' ', ';', ',' }, StringSplitOptions.RemoveEmptyEntries); // command( a1, a2, a3) trim rest and splitting along space, ;, or ,
             int timeBetweenFrames = 100;
             bool transparent = false;
             float scale = 1;

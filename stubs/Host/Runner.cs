@@ -30,6 +30,7 @@ public static class Runner
 	public static void Start(IEnumerable<string> modFolders, IEnumerable<string> contentFolders, string savePath)
 	{
 		new Game1().CreateDevice();
+		Game1.currentGameTime = new GameTime(TimeSpan.FromSeconds(1), TimeSpan.Zero); // the title screen ran a while before a save loads
 		LocalizedContentManager.Folders.Add(Path.Combine(Root, "stubs", "Content"));
 		LocalizedContentManager.Folders.AddRange(contentFolders.Select(Path.GetFullPath));
 		Game1.mouseCursors = Game1.content.Load<Texture2D>("LooseSprites/Cursors");
