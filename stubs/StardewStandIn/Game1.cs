@@ -16,7 +16,7 @@ namespace StardewValley
     {
         public static Game1 game1;
         public static GraphicsDeviceManager graphics;
-        public static GameTime currentGameTime = new(TimeSpan.Zero, TimeSpan.Zero);
+        public static GameTime currentGameTime = new(TimeSpan.FromSeconds(1), TimeSpan.Zero); // the title screen ran a while before a save loads
         public static xTile.Dimensions.Rectangle viewport = new(0, 0, 1280, 720);
         public static xTile.Dimensions.Rectangle uiViewport = new(0, 0, 1280, 720);
         public static LocalizedContentManager content = new(cache: true);

@@ -115,6 +115,7 @@ namespace StardewValley
         public Vector2 Position;
         public Color color;
         public float scale;
+        private readonly Texture2D texture;
 
         public TemporaryAnimatedSprite(string textureName, Rectangle sourceRect, float animationInterval, int animationLength, int numberOfLoops, Vector2 position, bool flicker, bool flipped, float layerDepth, float alphaFade, Color color, float scale, float scaleChange, float rotation, float rotationChange)
         {
@@ -123,14 +124,16 @@ namespace StardewValley
             Position = position;
             this.color = color;
             this.scale = scale;
+            if (Game1.content.DoesAssetExist<Texture2D>(textureName))
+                texture = Game1.content.Load<Texture2D>(textureName);
         }
 
         public void draw(SpriteBatch b)
         {
-            if (!Game1.content.DoesAssetExist<Texture2D>(textureName))
+            if (texture == null)
                 return;
             var at = new Vector2(Position.X - Game1.viewport.X, Position.Y - Game1.viewport.Y);
-            b.Draw(Game1.content.Load<Texture2D>(textureName), at, sourceRect, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
+            b.Draw(texture, at, sourceRect, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
         }
     }
 
