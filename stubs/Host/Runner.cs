@@ -30,7 +30,6 @@ public static class Runner
 	public static void Start(IEnumerable<string> modFolders, IEnumerable<string> contentFolders, string savePath)
 	{
 		new Game1().CreateDevice();
-		Game1.currentGameTime = new GameTime(TimeSpan.FromSeconds(1), TimeSpan.Zero); // the title screen ran a while before a save loads
 		LocalizedContentManager.Folders.Add(Path.Combine(Root, "stubs", "Content"));
 		LocalizedContentManager.Folders.AddRange(contentFolders.Select(Path.GetFullPath));
 		Game1.mouseCursors = Game1.content.Load<Texture2D>("LooseSprites/Cursors");
@@ -102,13 +101,12 @@ public static class Runner
 				break;
 			case "press":
 				ModEvents.Shared.RaiseButtonPressed(words[1]);
-				if (menu == null) { }
-				else if (words[1].Equals("MouseLeft", StringComparison.OrdinalIgnoreCase))
-					menu.receiveLeftClick(Game1.getOldMouseX(), Game1.getOldMouseY());
+				if (words[1].Equals("MouseLeft", StringComparison.OrdinalIgnoreCase))
+					menu?.receiveLeftClick(Game1.getOldMouseX(), Game1.getOldMouseY());
 				else if (words[1].Equals("MouseRight", StringComparison.OrdinalIgnoreCase))
-					menu.receiveRightClick(Game1.getOldMouseX(), Game1.getOldMouseY());
+					menu?.receiveRightClick(Game1.getOldMouseX(), Game1.getOldMouseY());
 				else if (Enum.TryParse(words[1], true, out Keys key))
-					menu.receiveKeyPress(key);
+					menu?.receiveKeyPress(key);
 				break;
 			case "mouse":
 				Game1.mousePosition = new Point(int.Parse(words[1]), int.Parse(words[2]));
@@ -124,7 +122,6 @@ public static class Runner
 				Wait(int.Parse(words[1]));
 				return true;
 			case "screenshot":
-				Game1.DrawFrame();
 				using (var stream = File.Create(rest))
 					Game1.screen.SaveAsPng(stream, Game1.screen.Width, Game1.screen.Height);
 				return true;
