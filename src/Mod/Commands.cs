@@ -998,6 +998,7 @@ namespace StardewCGEvents
             if (args.Length < 3)
             {
                 ModEntry.monitor.Log("Bad number of args in DoPuppetFrame in Commands.cs", LogLevel.Trace);
+                @event.CurrentCommand++;
                 return;
             }
 

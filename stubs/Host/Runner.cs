@@ -59,8 +59,21 @@ public static class Runner
 			Game1.Tick();
 	}
 
-	/* Carries out one line; returns false on `quit`. */
+	/* Carries out one line; returns false on `quit`. As SMAPI does, an exception that escapes the line is logged. */
 	public static bool Execute(string line)
+	{
+		try
+		{
+			return Carry(line);
+		}
+		catch (Exception ex)
+		{
+			Console.WriteLine($"[SMAPI] '{line.Trim()}' failed: {ex}");
+			return true;
+		}
+	}
+
+	private static bool Carry(string line)
 	{
 		string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		if (words.Length == 0)
@@ -132,7 +145,7 @@ public static class Runner
 					Console.WriteLine($"Unknown command: {words[0]}");
 				break;
 		}
-		if (Game1.CurrentEvent != null)
+		if (Game1.CurrentEvent != null && Game1.activeClickableMenu == null)
 			RunEvent();
 		else
 			Game1.Tick();

@@ -150,7 +150,15 @@ namespace StardewValley
             name = aliases.GetValueOrDefault(name, name);
             if (commands.TryGetValue(name, out var handler))
             {
-                handler(this, args, new EventContext { Event = this, Location = location, Time = time, Args = args });
+                var context = new EventContext { Event = this, Location = location, Time = time, Args = args };
+                try
+                {
+                    handler(this, args, context);
+                }
+                catch (Exception ex)
+                {
+                    context.LogErrorAndSkip(ex.ToString());
+                }
                 return true;
             }
             switch (name.ToLower())

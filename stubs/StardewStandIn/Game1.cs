@@ -163,7 +163,7 @@ namespace StardewValley
                 ?? throw new Microsoft.Xna.Framework.Content.ContentLoadException($"Asset not found: {assetName}");
             if (typeof(T) == typeof(Texture2D))
             {
-                var texture = Texture2D.FromFile(Game1.graphics.GraphicsDevice, path);
+                var texture = Texture2D.FromFile(Game1.graphics.GraphicsDevice, path, DefaultColorProcessors.PremultiplyAlpha);
                 texture.Name = assetName;
                 value = texture;
             }

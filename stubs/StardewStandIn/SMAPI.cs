@@ -198,7 +198,7 @@ namespace StardewModdingAPI.Framework
         {
             string path = Path.Combine(directory, relativePath);
             if (typeof(T) == typeof(Texture2D))
-                return (T)(object)Texture2D.FromFile(Game1.graphics.GraphicsDevice, path);
+                return (T)(object)Texture2D.FromFile(Game1.graphics.GraphicsDevice, path, DefaultColorProcessors.PremultiplyAlpha);
             return JsonSerializer.Deserialize<T>(File.ReadAllText(path));
         }
     }

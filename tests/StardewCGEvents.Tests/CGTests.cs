@@ -6,7 +6,8 @@ namespace StardewCGEvents.Tests;
 
 /* CG and visual-novel jobs (J1-J4, J34, CG parts of J27/J28). CG/cgtest_base.png is 16x9: columns 0-3 the skin mark
  * (0,180,0), 4-7 the hair mark (0,0,120), 8-11 the eye mark (120,0,0), 12-15 white; each CG pixel is 80x80 on screen.
- * cgtest_layer.png: the same size, magenta on columns 12-15, clear elsewhere; cgtest_small.png: 2x2. */
+ * cgtest_layer.png: the same size, magenta on columns 12-15, half-transparent white on row 8 of columns 8-11, clear elsewhere;
+ * cgtest_small.png: 2x2. */
 public class CGTests : GameTest
 {
 	public CGTests(GameFixture game) : base(game) { }
@@ -57,7 +58,8 @@ public class CGTests : GameTest
 		Near(Color.White, Pixel(76, 540)); // the text
 
 		Game.Host("press MouseLeft", "wait 100");
-		Near(Color.White, Pixel(300, 395)); // the selected answer's mark, not the box
+		Near(new Color(96, 208, 96), Pixel(300, 395)); // the selected answer's half-transparent mark over the CG, not the box
+		Near(Color.White, Pixel(566, 410)); // its text shows through the mark
 		Near(new Color(153, 153, 153 + 48), Pixel(572, 476)); // "No thanks", faded, over the hair column
 		Assert.Contains("cgtest-no", Game.Host("answer 2"));
 	}
@@ -111,6 +113,7 @@ public class CGTests : GameTest
 		Game.Host("press X", "wait 200", "action cgLayer cgtest_layer transparent");
 		Near(Color.Magenta, Pixel(1000, 100));
 		Near(Sky, Pixel(360, 100));
+		Near(new Color(178, 202, 246), Pixel(680, 700)); // a half-transparent pixel blends (premultiplied)
 
 		Game.Host("press X", "wait 200", "action cgAnimate (red green) interval 100");
 		Near(Color.Red, Pixel(640, 100));

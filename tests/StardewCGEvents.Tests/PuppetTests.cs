@@ -202,9 +202,10 @@ public class PuppetTests : GameTest
 	[Fact]
 	public void HarmlessMistakesAreLoggedAndTheEventGoesOn()
 	{
-		string output = Game.Host("play puppet a ptest_a 0 0/puppetPosition ghost 0.5 0.5 100/puppetScale ghost 2/showFrameWithFlip Nobody 3/speak Sam \"on\"");
+		string output = Game.Host("play puppet a ptest_a 0 0/puppetPosition ghost 0.5 0.5 100/puppetScale ghost 2/puppetFrame a/showFrameWithFlip Nobody 3/speak Sam \"on\"");
 		Assert.Contains("ERROR StardewCGEvents] Bad number of args in DoPuppet in Commands.cs", output);
 		Assert.Contains("TRACE StardewCGEvents] Unknown puppet: ghost", output);
+		Assert.Contains("Bad number of args in DoPuppetFrame", output);
 		Assert.Contains("Unknown puppet name in SetScale(): ghost", output);
 		Assert.Contains("command 'showFrameWithFlip Nobody 3' failed: no NPC found with name 'Nobody'", output);
 		Assert.Contains("Sam: on", output);
