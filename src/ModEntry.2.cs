@@ -120,6 +120,10 @@ internal sealed class ModEntry : Mod
 		for (int i = 0; i < arg2.Length; i++) {
 			monitor.Log("arg2:" + arg2[i], LogLevel.Debug);
 		}
+		if (arg2.Length < 2) {
+			monitor.Log("Usage: dd <NPC> <category1/category2>", LogLevel.Error);
+			return;
+		}
 		
 		var dd = "[DynamicDialogueCode " + arg2[0] + " " + arg2[1] + "]";
 		for (int i=0; i< 1000; i++)

@@ -128,7 +128,9 @@ namespace StardewCGEvents
 
         internal static void OnExitEvent()
         {
-            DelayedAction.functionAfterDelay(CGClear, 1500);
+            // a new event may have shown its own CG by then
+            var endedLayers = cgLayers;
+            DelayedAction.functionAfterDelay(() => { if (cgLayers == endedLayers || Game1.CurrentEvent == null) CGClear(); }, 1500);
         }
 
         private static void Input_ButtonPressed(object sender, ButtonPressedEventArgs e)
@@ -382,7 +384,7 @@ namespace StardewCGEvents
                 flatColour = true;
             }
 
-            EditTexture(texture, args);
+            texture = EditTexture(texture, args);
 
             CGLayer CGLayer = new CGLayer(texture, args.opacity, args.color, args.scale, flatColour);
 
@@ -417,10 +419,11 @@ namespace StardewCGEvents
             }
         }
 
-        public static void EditTexture(Texture2D texture, CGArgs args)
+        // edits a copy, so the loaded CG that others share stays as it is
+        public static Texture2D EditTexture(Texture2D texture, CGArgs args)
         {
             if (args.textureEdits == null || args.textureEdits.Count == 0)
-                return;
+                return texture;
             var colours = new Color[texture.Width * texture.Height];
             texture.GetData(colours);
             foreach (CGTextureEdit item in args.textureEdits)
@@ -460,7 +463,9 @@ namespace StardewCGEvents
                 }
 
             }
-            texture.SetData(colours);
+            var edited = new Texture2D(texture.GraphicsDevice, texture.Width, texture.Height);
+            edited.SetData(colours);
+            return edited;
         }
 
         public static Texture2D GetTexture(string cgName)

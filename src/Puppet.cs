@@ -104,7 +104,10 @@ namespace StardewCGEvents
         public void StartRotateTo(float degrees, int timeMs)
         {
             if (timeMs <= 0)
+            {
                 rotation = MathHelper.ToRadians(degrees);
+                rotating = false;
+            }
             else
             {
                 rotating = true;

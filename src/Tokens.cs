@@ -72,7 +72,7 @@ namespace StardewCGEvents
 
         private static bool Token_Money(string[] query, out string replacement, Random random, Farmer player)
         {
-            replacement = Game1.player.Money.ToString();
+            replacement = player.Money.ToString();
             return true;
         }
 
@@ -81,30 +81,30 @@ namespace StardewCGEvents
             string token = query[0].ToLower();
             if(token == "spouse")
             {
-                replacement = GetSpouse();
+                replacement = GetSpouse(player);
                 return true;
             }
             if (token == "partner")
             {
-                replacement = GetPartner();
+                replacement = GetPartner(player);
                 return true;
             }
 
-            if (GetSpouse() != "null")
+            if (GetSpouse(player) != "null")
             {
-                replacement = GetSpouse();
+                replacement = GetSpouse(player);
                 return true;
             }
             else
             {
-                replacement = GetPartner();
+                replacement = GetPartner(player);
                 return true;
             }
         }
 
-        private static string GetPartner()
+        private static string GetPartner(Farmer player)
         {
-            foreach (var item in Game1.player.friendshipData.Pairs)
+            foreach (var item in player.friendshipData.Pairs)
             {
                 var f = item.Value;
                 if (f.IsDating())
@@ -115,11 +115,11 @@ namespace StardewCGEvents
             return "null";
         }
 
-        private static string GetSpouse()
+        private static string GetSpouse(Farmer player)
         {
-            if (Game1.player.spouse != null)
+            if (player.spouse != null)
             {
-                return Game1.player.spouse;
+                return player.spouse;
             }
             else
             {
@@ -145,7 +145,7 @@ namespace StardewCGEvents
         private static bool Token_Friendship(string[] query, out string replacement, Random random, Farmer player)
         {
             string target = ArgUtility.Get(query, 1, "");
-            int? f = Game1.player.tryGetFriendshipLevelForNPC(target);
+            int? f = player.tryGetFriendshipLevelForNPC(target);
             if (f != null)
             {
                 replacement = f.ToString();
@@ -158,7 +158,7 @@ namespace StardewCGEvents
         private static bool Token_Hearts(string[] query, out string replacement, Random random, Farmer player)
         {
             string target = ArgUtility.Get(query, 1, "");
-            int? f = Game1.player.tryGetFriendshipLevelForNPC(target);
+            int? f = player.tryGetFriendshipLevelForNPC(target);
             if (f != null)
             {
                 int value = (int)(f / 250);
@@ -172,7 +172,7 @@ namespace StardewCGEvents
 
         private static bool FreeItemSlots(string[] query, out string replacement, Random random, Farmer player)
         {
-            int freespots = Game1.player.freeSpotsInInventory();
+            int freespots = player.freeSpotsInInventory();
 
 
             replacement = freespots.ToString();
@@ -182,7 +182,7 @@ namespace StardewCGEvents
         public static bool ItemsInInventory(string[] query, out string replacement, Random random, Farmer player)
         {
             int _value = 0;
-            string itemID = query[1];
+            string itemID = ArgUtility.Get(query, 1, "");
             if (!ItemRegistry.IsQualifiedItemId(itemID))
             {
                 itemID = "(O)" + itemID;
@@ -241,7 +241,7 @@ namespace StardewCGEvents
         internal static bool Var(string[] query, out string replacement, Random random, Farmer player)
         {
 
-            string id = query[1];
+            string id = ArgUtility.Get(query, 1, "");
             replacement = Commands.GetVariableValue(id);
             return true;
         }

@@ -187,7 +187,7 @@ namespace StardewCGEvents
             foreach (var item in variables)
                 if (input.Contains("$" + item.Key)) types.Add(new(item.Key, VarReplaceType._variable));
             foreach (var item in classes)
-                if (input.Contains("$" + item.Key + '.')) types.Add(new(item.Key, VarReplaceType._class));
+                if (item.Value != null && input.Contains("$" + item.Key + '.')) types.Add(new(item.Key, VarReplaceType._class));
             foreach (var item in arrays)
             {
                 if (input.Contains("$" + item.Key)) types.Add(new(item.Key, VarReplaceType._arrayFull));
@@ -358,7 +358,7 @@ namespace StardewCGEvents
                 {
                     var key = entry.Key;
                     // Check if THIS VARIABLE contains our class variable
-                    if (variable.Contains(variableTag + key + '.')) targetedClasses.Add(key);
+                    if (entry.Value != null && variable.Contains(variableTag + key + '.')) targetedClasses.Add(key);
                 }
 
                 // No match, add the variable as it is, or else we will duplicate stuff.
@@ -692,7 +692,7 @@ namespace StardewCGEvents
             ParsedItemData itemData = ItemRegistry.GetData(objectName);
             if (itemData != null)
             {
-                objectName = "Maps\\\\springobjects";
+                objectName = itemData.TextureName;
 
                 TemporaryAnimatedSprite spriteObject = new TemporaryAnimatedSprite(
                     objectName,
@@ -1152,7 +1152,7 @@ namespace StardewCGEvents
                 string className = variableName.Split('.')[0];
                 string subVarName = variableName.Split('.')[1];
 
-                if (!classes.ContainsKey(className)) return false;
+                if (classes.GetValueOrDefault(className) == null) return false;
                 if (classes[className].ContainsKey(subVarName)) return true;
             }
 
@@ -1173,7 +1173,7 @@ namespace StardewCGEvents
                 string className = variableName.Split('.')[0];
                 string subVarName = variableName.Split('.')[1];
 
-                if (!classes.ContainsKey(className)) return "";
+                if (classes.GetValueOrDefault(className) == null) return "";
                 if (!classes[className].ContainsKey(subVarName)) return "";
                 return classes[className][subVarName];
             }
@@ -1213,7 +1213,7 @@ namespace StardewCGEvents
 
             string input = ArgUtility.Get(args, 1);
             string command = @event.GetCurrentCommand();
-            int lastArgIndex = GetNthIndex(command, ' ', 2);
+            int lastArgIndex = GetNthIndex(command, ' ', ArgUtility.Get(args, 2) == "=" ? 3 : 2);
             string thingWeSet = command[(lastArgIndex + 1)..];
 
             if (variableNameBlacklist.Contains(input) || int.TryParse(input, out int result))
@@ -1247,7 +1247,7 @@ namespace StardewCGEvents
                 string[] splitName = name.Split('.');
                 string className = splitName[0];
                 string varName = splitName[1];
-                if (!classes.ContainsKey(className))
+                if (classes.GetValueOrDefault(className) == null)
                 {
                     Monitor.Log("Class does not exist: " + className, LogLevel.Trace);
                     return;
@@ -1325,7 +1325,7 @@ namespace StardewCGEvents
             string name = args[1];
 
             // Get rest of string
-            string appending = @event.GetCurrentCommand().Split(name)[1];
+            string appending = @event.GetCurrentCommand().Split(" " + name, 2)[1];
             if (VariableExists(name))
             {
                 string data = GetVariableValue(name);

@@ -80,7 +80,7 @@ namespace StardewCGEvents
 
         public static void DoActionList(string name)
         {
-            if(actionLists.TryGetValue(name, out var al))
+            if(actionLists.TryGetValue(name ?? "", out var al))
             {
                 foreach(var a in al)
                 {
@@ -89,7 +89,8 @@ namespace StardewCGEvents
                         ModEntry.monitor.Log($"Ignored action: {a} called from Action_ActionList {name} because it might cause a bad loop.", LogLevel.Error);
                         continue;
                     }
-                    TriggerActionManager.TryRunAction(a, out var error, out var ex);
+                    if (!TriggerActionManager.TryRunAction(a, out var error, out var ex))
+                        ModEntry.monitor.Log($"Action: {a} in Action_ActionList {name} failed: {error}", LogLevel.Error);
                 }
             }
         }
@@ -100,7 +101,8 @@ namespace StardewCGEvents
             string[] subArray = arg2[1..];
 
             var action = String.Join(" ", subArray);
-            TriggerActionManager.TryRunAction(action, out var error, out var ex);
+            if (!TriggerActionManager.TryRunAction(action, out var error, out var ex))
+                ModEntry.monitor.Log($"Action: {action} failed: {error}", LogLevel.Error);
 
             return true;
         }

@@ -16,7 +16,7 @@ namespace StardewCGEvents
         private static bool Token_DynamicDialogue(string[] query, out string replacement, Random random, Farmer player)
         {
             string CharacterName = ArgUtility.Get(query, 1);
-            string[] DialogueCategories = ArgUtility.Get(query, 2).Split('/');
+            string[] DialogueCategories = ArgUtility.Get(query, 2, "").Split('/');
 
             string fallbackDialogue = "   ";
 

@@ -111,7 +111,8 @@ namespace StardewCGEvents
                 {
                     foreach (string action in actions)
                     {
-                        TriggerActionManager.TryRunAction(action, out string error, out Exception ex);
+                        if (!TriggerActionManager.TryRunAction(action, out string error, out Exception ex))
+                            ModEntry.monitor.Log($"Action: {action} of {qualifiedItemID} failed: {error}", LogLevel.Error);
                     }
 
                     return true;

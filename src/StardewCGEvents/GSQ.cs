@@ -232,7 +232,7 @@ namespace StardewCGEvents
                 return false;
 
             WorldDate weddingDate = Game1.player.GetSpouseFriendship().WeddingDate;
-            if (weddingDate.Season == Game1.Date.Season && weddingDate.DayOfMonth == Game1.Date.DayOfMonth)
+            if (weddingDate.Season == Game1.Date.Season && weddingDate.DayOfMonth == Game1.Date.DayOfMonth && weddingDate.Year < Game1.Date.Year)
                 return true;
 
             return false;

@@ -19,8 +19,8 @@ namespace StardewValley
         public static GameTime currentGameTime = new(TimeSpan.FromSeconds(1), TimeSpan.Zero); // the title screen ran a while before a save loads
         public static xTile.Dimensions.Rectangle viewport = new(0, 0, 1280, 720);
         public static xTile.Dimensions.Rectangle uiViewport = new(0, 0, 1280, 720);
-        public static LocalizedContentManager content = new(cache: true);
-        public static LocalizedContentManager temporaryContent = new(cache: false);
+        public static LocalizedContentManager content = new();
+        public static LocalizedContentManager temporaryContent = new();
         public static Farmer player = new();
         public static Event CurrentEvent;
         public static GameLocation currentLocation;
@@ -125,10 +125,7 @@ namespace StardewValley
     public class LocalizedContentManager
     {
         public static readonly List<string> Folders = new();
-        private readonly bool cache;
         private readonly Dictionary<string, object> loaded = new();
-
-        public LocalizedContentManager(bool cache) => this.cache = cache;
 
         public static string FindFile(string assetName, string extension)
         {
@@ -157,20 +154,19 @@ namespace StardewValley
         public T Load<T>(string assetName)
         {
             string key = assetName.Replace('\\', '/').ToLower() + Extension<T>();
-            if (cache && loaded.TryGetValue(key, out object value))
+            if (loaded.TryGetValue(key, out object value))
                 return (T)value;
             string path = FindFile(assetName, Extension<T>())
                 ?? throw new Microsoft.Xna.Framework.Content.ContentLoadException($"Asset not found: {assetName}");
             if (typeof(T) == typeof(Texture2D))
             {
                 var texture = Texture2D.FromFile(Game1.graphics.GraphicsDevice, path, DefaultColorProcessors.PremultiplyAlpha);
-                texture.Name = assetName;
+                texture.Name = assetName.Replace('\\', '/'); // loaded once, under the asset's name with SMAPI's separator
                 value = texture;
             }
             else
                 value = System.Text.Json.JsonSerializer.Deserialize<T>(File.ReadAllText(path));
-            if (cache)
-                loaded[key] = value;
+            loaded[key] = value;
             return (T)value;
         }
     }

@@ -44,6 +44,11 @@ public class CGTests : GameTest
 		// the grey placeholder, half size and half opacity, over the eye column in the middle of the screen
 		Near(new Color(64 + 20, 64 + 45, 64 + 100), Pixel(640, 360));
 		Near(Eyes, Pixel(680, 170));
+
+		// the same CG again in a new event: no palette nor layer left on it, and the ended event's clean-up leaves it shown
+		Game.Host("press MouseLeft", "play cg cgtest_base/speak Abigail \"Again\"/end", "wait 1600");
+		Near(new Color(0, 180, 0), Pixel(40, 40));
+		Near(Color.White, Pixel(1000, 40));
 	}
 
 	[Fact]

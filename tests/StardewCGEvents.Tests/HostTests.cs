@@ -39,12 +39,11 @@ public class HostTests : GameTest
 	[Fact]
 	public void AnExceptionIsLoggedAndTheNextCommandsAndLinesRun()
 	{
-		string output = Game.Host("play puppet red Characters\\Abigail 0 0 16 32 2 0/puppetFlip red/speak Abigail \"after\"", "press MouseLeft", "tile cg", "dd Abigail", "play speak Sam \"still here\"");
+		string output = Game.Host("play puppet red Characters\\Abigail 0 0 16 32 2 0/puppetFlip red/speak Abigail \"after\"", "press MouseLeft", "tile cg", "play speak Sam \"still here\"");
 
 		Assert.Contains("command 'puppetFlip red' failed: System.NullReferenceException", output);
 		Assert.Contains("Abigail: after", output);
 		Assert.Contains("[SMAPI] 'tile cg' failed:", output);
-		Assert.Contains("[SMAPI] 'dd Abigail' failed:", output);
 		Assert.Contains("Sam: still here", output);
 	}
 }

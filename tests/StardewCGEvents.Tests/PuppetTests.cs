@@ -41,7 +41,7 @@ public class PuppetTests : GameTest
 			+ "puppet d Characters\\Abigail -0.5 0 16 32 6/puppet c 390 0.5 0 16 16 6/puppet e nope 0 0.5 16 16 6");
 
 		Assert.Contains("ERROR StardewCGEvents] Could not find texture for puppet with source \"nope\". Have a Pufferfish instead.", output);
-		Assert.Equal(new[] { "Puppets\\ptest_a", "Puppet/ptest_b", "Characters\\Abigail", "Maps/springobjects", "Maps/springobjects" },
+		Assert.Equal(new[] { "Puppets/ptest_a", "Puppet/ptest_b", "Characters/Abigail", "Maps/springobjects", "Maps/springobjects" },
 			new[] { "f", "b", "d", "c", "e" }.Select(n => P(n).texture.Name));
 		Assert.Equal(new Rectangle(16, 16, 16, 16), P("f").source);
 		Assert.Equal(new Rectangle(0, 0, 16, 32), P("d").source);
@@ -99,6 +99,11 @@ public class PuppetTests : GameTest
 		Game.Host("wait 1200");
 		Assert.Empty(Game.Run(() => PuppetManager.puppets));
 		Assert.Equal(Color.CornflowerBlue, Pixel(640 - 31, 360));
+
+		// a new event within the 1.5 s keeps its puppets
+		Game.Host("play puppet x ptest_a 0 0 16 16 6", "wait 1000", "play puppet y ptest_b 0 0 16 16 6/speak Abigail \"Hi\"", "wait 600");
+		Assert.Equal(new[] { "y" }, Game.Run(() => PuppetManager.puppets.Keys.ToArray()));
+		Assert.Equal(new[] { P("y") }, Game.Run(() => PuppetManager.puppetList.ToArray()));
 	}
 
 	[Fact]
@@ -175,7 +180,7 @@ public class PuppetTests : GameTest
 		Game.Host("play spriteObject 390 12 8/addTemporaryAnimatedSpriteObject Puppets\\ptest_a 3 2");
 		var sprites = Game.Run(() => Game1.currentLocation.TemporarySprites.Select(s => (s.textureName, s.sourceRect, s.Position)).ToList());
 
-		Assert.Equal(new[] { ("Maps\\\\springobjects", new Rectangle(96, 256, 16, 16), new Vector2(768, 512)),
+		Assert.Equal(new[] { ("Maps/springobjects", new Rectangle(96, 256, 16, 16), new Vector2(768, 512)),
 			("Puppets\\ptest_a", new Rectangle(0, 0, 16, 16), new Vector2(192, 128)) }, sprites);
 		Assert.Equal(new Color(230, 230, 230), Pixel(768 + 63, 512 + 63));
 		Assert.Equal(new Color(255, 0, 0), Pixel(192 + 63, 128));

@@ -19,10 +19,11 @@ public class ScriptTests : GameTest
 	[Fact]
 	public void VariablesAreSetAddedSummedAppendedAndReplaced()
 	{
-		string output = Play("var hero Alex", "var count 1", "add count 2", "add fresh 5", "sum total $count 4 6", "varAppend hero the Great", "append greet hi", "print $hero|$count|$total|$fresh|$greet");
+		string output = Play("var hero Alex", "var count 1", "add count 2", "add fresh 5", "sum total $count 4 6", "varAppend hero the Great", "append greet hi",
+			"var pen = blue", "var ink = $pen", "varAppend pen ink", "print $hero|$count|$total|$fresh|$greet|$pen|$ink");
 
 		Assert.Contains("event> sum total 3 4 6", output);
-		Assert.Equal(new[] { "Alex the Great|3|13|5| hi" }, Logs(output));
+		Assert.Equal(new[] { "Alex the Great|3|13|5| hi|blue ink|blue" }, Logs(output));
 	}
 
 	[Fact]
@@ -42,10 +43,10 @@ public class ScriptTests : GameTest
 	public void ClassesHoldFieldsAndAreChecked()
 	{
 		string output = Play("class hero(name = Alex, hp = 10)", "print $hero.name $hero.hp", "var hero.hp 12", "class copy hero", "printClass copy",
-			"class ghost nobody", "printClass ghost", "ifClass hero print has hero", "ifClass nope print no", "ifClassNull nope {print none;print nope}",
+			"class ghost nobody", "printClass ghost", "print $ghost.name", "var ghost.hp 3", "ifClass hero print has hero", "ifClass nope print no", "ifClassNull nope {print none;print nope}",
 			"ifClassNull hero print no");
 
-		Assert.Equal(new[] { "Alex 10", "Class: copy", "name = Alex", "hp = 12", "Class ghost is null.", "has hero", "none", "nope" }, Logs(output));
+		Assert.Equal(new[] { "Alex 10", "Class: copy", "name = Alex", "hp = 12", "Class ghost is null.", "$ghost.name", "Class does not exist: ghost", "has hero", "none", "nope" }, Logs(output));
 	}
 
 	[Fact]

@@ -21,9 +21,10 @@ internal static class PuppetManager {
 	public static void OnExitEvent() {
 		definedAnimations = new();
 		definedPositions = new();
+		var ended = puppetList.ToList(); // only the ended event's puppets: a new event may have made its own by then
 		DelayedAction.functionAfterDelay(new Action(() => {
-			puppets = new();
-			puppetList = new();
+			puppets = puppets.Where(p => !ended.Contains(p.Value)).ToDictionary(p => p.Key, p => p.Value);
+			puppetList = puppetList.Except(ended).ToList();
 		}), 1500);
 	}
 
