@@ -1038,7 +1038,7 @@ namespace StardewCGEvents
             // Get each frame they want to animate using ()
             string framesInBrackets = command.Split(new char[] { '(', ')' })[1];
             string[] framesStr = framesInBrackets.Split(' ');
-            string[] args2 = command.Split(')')[1].Trim().Split(' ');
+            string[] optionArgs = command.Split(')')[1].Trim().Split(' ');
 
             // Default values
             int timeBetweenFrames = 100;
@@ -1046,22 +1046,22 @@ namespace StardewCGEvents
             int endFrame = 0;
 
             // Parse optional arguments
-            for (int i = 0; i < args2.Length; i++)
+            for (int i = 0; i < optionArgs.Length; i++)
             {
-                string targetOption = args2[i].ToLower();
+                string targetOption = optionArgs[i].ToLower();
                 switch (targetOption)
                 {
                     case "timebetweenframes":
                     case "time":
-                        timeBetweenFrames = ArgUtility.GetInt(args2, i + 1, 100);
+                        timeBetweenFrames = ArgUtility.GetInt(optionArgs, i + 1, 100);
                         break;
                     case "loop":
                     case "loops":
-                        loops = ArgUtility.GetInt(args2, i + 1, -1);
+                        loops = ArgUtility.GetInt(optionArgs, i + 1, -1);
                         break;
                     case "endframe":
                     case "frame":
-                        endFrame = ArgUtility.GetInt(args2, i + 1, -1);
+                        endFrame = ArgUtility.GetInt(optionArgs, i + 1, -1);
                         break;
                 }
             }
@@ -1130,12 +1130,12 @@ namespace StardewCGEvents
             float x = ArgUtility.GetFloat(args, 3);
             float y = ArgUtility.GetFloat(args, 4);
 
-            int frame11 = ArgUtility.GetInt(args, 5, 16);   // width
-            int frame22 = ArgUtility.GetInt(args, 6, 16);   // height
+            int width = ArgUtility.GetInt(args, 5, 16);   // width
+            int height = ArgUtility.GetInt(args, 6, 16);   // height
             float scale = ArgUtility.GetFloat(args, 7, 1f);
-            int depth = ArgUtility.GetInt(args, 8);
+            int frame = ArgUtility.GetInt(args, 8);
 
-            PuppetManager.Puppet(name, texturePath, x, y, frame11, frame22, scale, depth);
+            PuppetManager.Puppet(name, texturePath, x, y, width, height, scale, frame);
 
             @event.CurrentCommand++;
         }
@@ -1398,12 +1398,12 @@ namespace StardewCGEvents
             for (int i = 2; i < args.Length; i++)
             {
                 // Check for variable
-                string summer = args[i];
-                if (VariableExists(summer)) summer = GetVariableValue(summer);
+                string term = args[i];
+                if (VariableExists(term)) term = GetVariableValue(term);
 
                 // Add to sum
                 float added;
-                if (float.TryParse(summer, out added)) totalSum += added;
+                if (float.TryParse(term, out added)) totalSum += added;
             }
 
             if (VariableExists(targetName)) SetVariableValue(targetName, totalSum.ToString());
@@ -1851,13 +1851,13 @@ namespace StardewCGEvents
             for (int i = loops - 1; i >= 0; i--)
             {
                 // Go through the functions commands
-                string[] commandsReversed = new List<string>(commands).ToArray();
-                for (int j = 0; j < commandsReversed.Length; j++)
+                string[] commandsCopy = new List<string>(commands).ToArray();
+                for (int j = 0; j < commandsCopy.Length; j++)
                 {
-                    commandsReversed[j] = commandsReversed[j].Replace("(i)", i.ToString()); // i = increment counter for simple for() loops w/ FUNCTIONS
-                    commandsReversed[j] = commandsReversed[j].Replace("(j)", j.ToString()); // Second var for func inside of for (i)
+                    commandsCopy[j] = commandsCopy[j].Replace("(i)", i.ToString()); // i = increment counter for simple for() loops w/ FUNCTIONS
+                    commandsCopy[j] = commandsCopy[j].Replace("(j)", j.ToString()); // Second var for func inside of for (i)
                 }
-                InsertCommands(commandsReversed);
+                InsertCommands(commandsCopy);
             }
 
             @event.CurrentCommand++;
@@ -2181,7 +2181,6 @@ namespace StardewCGEvents
             string cmd = @event.GetCurrentCommand();
             arraySeperator = cmd[(args[0].Length + 1)..];
             @event.CurrentCommand++;
-            return;
         }
 
         /*
@@ -2197,8 +2196,8 @@ namespace StardewCGEvents
             string npcName = ArgUtility.Get(args, 1);
             int x = ArgUtility.GetInt(args, 2, -100);
             int y = ArgUtility.GetInt(args, 3, -100);
-            int w = ArgUtility.GetInt(args, 4, 0);
-            string newCommand = "addTemporaryActor " + npcName + " 16 32 " + x + " " + y + " " + w + " true Character";
+            int facingDirection = ArgUtility.GetInt(args, 4, 0);
+            string newCommand = "addTemporaryActor " + npcName + " 16 32 " + x + " " + y + " " + facingDirection + " true Character";
 
             @event.InsertNextCommand(newCommand);
             @event.CurrentCommand++;
@@ -2210,11 +2209,11 @@ namespace StardewCGEvents
             int commandNumArgs = 2;
             bool nullness = args[0].ToLower().Contains("null");
             string className = ArgUtility.Get(args, 1);
-            var Hasclass = classes.ContainsKey(className);
+            var hasClass = classes.ContainsKey(className);
 
             bool result = false;
-            if (Hasclass && !nullness) result = true;
-            if (!Hasclass && nullness) result = true;
+            if (hasClass && !nullness) result = true;
+            if (!hasClass && nullness) result = true;
 
             EvaluateIfResult(result, commandNumArgs);
         }

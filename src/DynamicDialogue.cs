@@ -15,8 +15,8 @@ namespace StardewCGEvents
 
         private static bool Token_DynamicDialogue(string[] query, out string replacement, Random random, Farmer player)
         {
-            string CharacterName = ArgUtility.Get(query, 1);
-            string[] DialogueCategories = ArgUtility.Get(query, 2, "").Split('/');
+            string characterName = ArgUtility.Get(query, 1);
+            string[] dialogueCategories = ArgUtility.Get(query, 2, "").Split('/');
 
             string fallbackDialogue = "   ";
 
@@ -26,15 +26,15 @@ namespace StardewCGEvents
             if (fallbackDialogue.Length < 3)
                 fallbackDialogue += "   ";
 
-            Dictionary<string, string> dialogueFile = Game1.getCharacterFromName(CharacterName)?.Dialogue;
+            Dictionary<string, string> dialogueFile = Game1.getCharacterFromName(characterName)?.Dialogue;
 
             if (dialogueFile is null)
             {
-                replacement = "Did not find dialogue file for character: " + CharacterName;
+                replacement = "Did not find dialogue file for character: " + characterName;
                 return true;
             }
 
-            Dictionary<string, List<DialogueOption>> allOptions = GetAllOptions(dialogueFile, DialogueCategories);
+            Dictionary<string, List<DialogueOption>> allOptions = GetAllOptions(dialogueFile, dialogueCategories);
             string dialogue = GetDialogueFromAllOptions(dialogueFile, allOptions, fallbackDialogue);
             dialogue = TokenParser.ParseText(dialogue);
 
@@ -81,15 +81,15 @@ namespace StardewCGEvents
 
                 List<DialogueOption> options = new List<DialogueOption>();
 
-                for (int tenThousandth = 0; tenThousandth < 10; tenThousandth++)
+                for (int block = 0; block < 10; block++)
                 {
                     if (!isEnabled)
                         break;
 
                     int consecutiveNotFoundPositive = 0;
-                    for (int tenth = 0; tenth < 100; tenth++)
+                    for (int offset = 0; offset < 100; offset++)
                     {
-                        int combined = tenThousandth * 100 + tenth + 1;
+                        int combined = block * 100 + offset + 1;
                         string key = $"{category}_{combined}";
 
                         if (!AddDialogueOptionToListIfValid(dialogueFile, options, key))
@@ -105,15 +105,15 @@ namespace StardewCGEvents
                     }
                 }
 
-                for (int tenThousandth = 0; tenThousandth < 10; tenThousandth++)
+                for (int block = 0; block < 10; block++)
                 {
                     if (options.Count > 0)
                         break;
 
                     int consecutiveNotFound = 0;
-                    for (int tenth = 0; tenth < 100; tenth++)
+                    for (int offset = 0; offset < 100; offset++)
                     {
-                        int combined = (tenThousandth * 100) + tenth + 1;
+                        int combined = (block * 100) + offset + 1;
 
                         if (!AddDialogueOptionToListIfValid(dialogueFile, options, $"{category}_-{combined}"))
                         {

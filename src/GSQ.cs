@@ -100,12 +100,12 @@ namespace StardewCGEvents
 
         private static bool CHARACTER_IS_IN_LOCATION(string[] query, GameStateQueryContext context)
         {
-            string characterName = ArgUtility.Get(query, 1, "", true)!;
+            string characterName = ArgUtility.Get(query, 1, "", true);
 
             List<string> locations = new List<string>();
             for (int i = 2; i < query.Length; i++)
             {
-                string location = query[i]; ;
+                string location = query[i];
                 locations.Add(location);
             }
 

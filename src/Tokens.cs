@@ -181,7 +181,7 @@ namespace StardewCGEvents
 
         public static bool ItemsInInventory(string[] query, out string replacement, Random random, Farmer player)
         {
-            int _value = 0;
+            int count = 0;
             string itemID = ArgUtility.Get(query, 1, "");
             if (!ItemRegistry.IsQualifiedItemId(itemID))
             {
@@ -191,10 +191,10 @@ namespace StardewCGEvents
             {
                 if (item != null)
                     if (item.QualifiedItemId == itemID)
-                        _value += item.Stack;
+                        count += item.Stack;
             }
 
-            replacement = _value.ToString();
+            replacement = count.ToString();
             return true;
         }
 
@@ -235,7 +235,7 @@ namespace StardewCGEvents
                 }
 
                 replacement = $"Unknown skill: {skill}";
-                return true; ;
+                return true;
             }
         }
         internal static bool Var(string[] query, out string replacement, Random random, Farmer player)
