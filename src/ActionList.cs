@@ -70,9 +70,9 @@ namespace StardewCGEvents
             return true;
         }
         
-        internal static bool TileAction_ActionList(GameLocation location, string[] arg2, Farmer farmer, Point point)
+        internal static bool TileAction_ActionList(GameLocation location, string[] args, Farmer farmer, Point point)
         {
-            var actionName = ArgUtility.Get(arg2, 1);
+            var actionName = ArgUtility.Get(args, 1);
             DoActionList(actionName);
 
             return true;
@@ -95,12 +95,10 @@ namespace StardewCGEvents
             }
         }
 
-        internal static bool TileAction_Action(GameLocation location, string[] arg2, Farmer farmer, Point point)
+        internal static bool TileAction_Action(GameLocation location, string[] args, Farmer farmer, Point point)
         {
             ModEntry.monitor.Log("AAA", LogLevel.Trace);
-            string[] subArray = arg2[1..];
-
-            var action = String.Join(" ", subArray);
+            var action = String.Join(" ", args[1..]);
             if (!TriggerActionManager.TryRunAction(action, out var error, out var ex))
                 ModEntry.monitor.Log($"Action: {action} failed: {error}", LogLevel.Error);
 

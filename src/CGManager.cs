@@ -9,7 +9,6 @@ using StardewModdingAPI.Events;
 using StardewModdingAPI.Utilities;
 using StardewValley;
 using StardewValley.Delegates;
-using static StardewCGEvents.CGManager;
 
 namespace StardewCGEvents
 {
@@ -92,7 +91,7 @@ namespace StardewCGEvents
         public static bool ShowingCg => cgActive;
         public static bool ShowingVn => ShowingCg && mode == Mode.VN;
 
-        public static bool TileAction_CG(GameLocation arg1, string[] arg2, Farmer arg3, Point arg4)
+        public static bool TileAction_CG(GameLocation location, string[] args, Farmer farmer, Point point)
         {
             if (closedTime + 100 >= Game1.currentGameTime.TotalGameTime.TotalMilliseconds)
             {
@@ -100,7 +99,7 @@ namespace StardewCGEvents
             }
 
             allowClosingCGThroughInput = true;
-            var cg = GetCGArgsFromArgs(arg2);
+            var cg = GetCGArgsFromArgs(args);
             transparent = cg.transparent;
             ShowCG(cg);
             return true;
@@ -336,7 +335,7 @@ namespace StardewCGEvents
                                         colorSwaps[new Color(0, 0, 210)] = hairColor * 2.5f;
                                         colorSwaps[new Color(0, 0, 180)] = hairColor * 2f;
                                         colorSwaps[new Color(0, 0, 150)] = hairColor * 1.5f;
-                                        colorSwaps[new Color(0, 0, 120)] = hairColor; ;
+                                        colorSwaps[new Color(0, 0, 120)] = hairColor;
                                         colorSwaps[new Color(0, 0, 90)] = hairColor * 0.75f;
                                         colorSwaps[new Color(0, 0, 60)] = hairColor * 0.5f;
                                         colorSwaps[new Color(0, 0, 30)] = hairColor * 0.25f;
@@ -352,7 +351,7 @@ namespace StardewCGEvents
                                         colorSwaps[new Color(210, 0, 0)] = eyeColor * 2.5f;
                                         colorSwaps[new Color(180, 0, 0)] = eyeColor * 2f;
                                         colorSwaps[new Color(150, 0, 0)] = eyeColor * 1.5f;
-                                        colorSwaps[new Color(120, 0, 0)] = eyeColor; ;
+                                        colorSwaps[new Color(120, 0, 0)] = eyeColor;
                                         colorSwaps[new Color(90, 0, 0)] = eyeColor * 0.75f;
                                         colorSwaps[new Color(60, 0, 0)] = eyeColor * 0.5f;
                                         colorSwaps[new Color(30, 0, 0)] = eyeColor * 0.25f;
@@ -365,8 +364,7 @@ namespace StardewCGEvents
                 }
             }
 
-            var ags = new CGArgs(name, scale, opacity, fade, color, isLayer, transparent, textureEdits);
-            return ags;
+            return new CGArgs(name, scale, opacity, fade, color, isLayer, transparent, textureEdits);
         }
 
         // return the texture for the CG layer
@@ -386,9 +384,7 @@ namespace StardewCGEvents
 
             texture = EditTexture(texture, args);
 
-            CGLayer CGLayer = new CGLayer(texture, args.opacity, args.color, args.scale, flatColour);
-
-            return CGLayer;
+            return new CGLayer(texture, args.opacity, args.color, args.scale, flatColour);
         }
 
         public static void ShowCG(CGArgs args)
@@ -454,8 +450,7 @@ namespace StardewCGEvents
                 {
                     for (int i = 0; i < colours.Length; i++)
                     {
-                        var b1 = colours[i];
-                        if (item.colorSwaps.TryGetValue(b1, out Color newColour))
+                        if (item.colorSwaps.TryGetValue(colours[i], out Color newColour))
                         {
                             colours[i] = newColour;
                         }
@@ -645,7 +640,7 @@ namespace StardewCGEvents
         public static Rectangle GetScreenRectangle(int width, int height, float textureScale)
         {
             // Line up width and height, such that height (from 0 > 1) multiplies onto width so the bottom never exceeds
-            float multiplier = (float)(Game1.uiViewport.Height / (float)height * textureScale);
+            float multiplier = Game1.uiViewport.Height / (float)height * textureScale;
 
             Rectangle rectangle = new();
             rectangle.Width = (int)Math.Round(width * multiplier);
@@ -657,7 +652,7 @@ namespace StardewCGEvents
             return rectangle;
         }
 
-        public static bool ShouldDrwMouseCursor()
+        public static bool ShouldDrawMouseCursor()
         {
             // hide for 3s if mouse has stopped moving
             if (mouseStillTimer < 3)
@@ -676,7 +671,7 @@ namespace StardewCGEvents
             DrawCGs(b);
             if (isHidingTextbox is false)
             {
-                if (ShouldDrwMouseCursor())
+                if (ShouldDrawMouseCursor())
                     drawSkipButton(b);
             }
         }
@@ -745,9 +740,9 @@ namespace StardewCGEvents
             return true;
         }
 
-        internal static bool TileAction_CGAnimate(GameLocation location, string[] arg2, Farmer farmer, Point point)
+        internal static bool TileAction_CGAnimate(GameLocation location, string[] args, Farmer farmer, Point point)
         {
-            string command = String.Join(" ", arg2);
+            string command = String.Join(" ", args);
             var animationArgs = GetCGAnimationArgs(command);
 
             allowClosingCGThroughInput = true;
@@ -816,8 +811,7 @@ namespace StardewCGEvents
 
 
 
-            var animationArgs = new CGAnimationArgs(anim, timeBetweenFrames, transparent, scale, loops, wait, color);
-            return animationArgs;
+            return new CGAnimationArgs(anim, timeBetweenFrames, transparent, scale, loops, wait, color);
         }
 
         public class CGAnimationArgs

@@ -55,8 +55,7 @@ internal sealed class ModEntry : Mod
 		helper.ConsoleCommands.Add("ShowSpritesAndAppearances", "", this.ShowSpritesAndAppearances);
 	}
 	
-	private void ShowSpritesAndAppearances(string arg1, string[] arg2) {
-		var characters = new List<NPC>();
+	private void ShowSpritesAndAppearances(string command, string[] args) {
 		IDictionary<string, CharacterData> characterData = Game1.characterData;
 		monitor.Log("Showing All Characters' current sprites and appearances:", LogLevel.Info);
 		foreach (KeyValuePair<string, CharacterData> characterDatum in characterData)
@@ -66,12 +65,12 @@ internal sealed class ModEntry : Mod
 				continue;
 			monitor.Log("", LogLevel.Info);
 			monitor.Log(characterDatum.Key + ": ", LogLevel.Info);
-			monitor.Log("Current Sprite Name: " + ((Character)npc).Sprite.Texture.Name, LogLevel.Info);
-			monitor.Log("Current Appearance ID: " + ((NPC)npc).LastAppearanceId, LogLevel.Info);
+			monitor.Log("Current Sprite Name: " + npc.Sprite.Texture.Name, LogLevel.Info);
+			monitor.Log("Current Appearance ID: " + npc.LastAppearanceId, LogLevel.Info);
 		}
 	}
 	
-	private void testThoseDamnClothesCommands(string arg1, string[] arg2) {
+	private void testThoseDamnClothesCommands(string command, string[] args) {
 		monitor.Log(GameStateQuery.CheckConditions("PLAYER_WEARING_HAT 1").ToString(), LogLevel.Debug);
 		monitor.Log(GameStateQuery.CheckConditions("PLAYER_WEARING_SHIRT 1215").ToString(), LogLevel.Debug);
 		monitor.Log(GameStateQuery.CheckConditions("PLAYER_WEARING_RING 1215").ToString(), LogLevel.Debug);
@@ -79,7 +78,7 @@ internal sealed class ModEntry : Mod
 		monitor.Log(GameStateQuery.CheckConditions("PLAYER_WEARING_PANTS 1215").ToString(), LogLevel.Debug);
 	}
 	
-	private void ShowWornItems(string arg1, string[] arg2) {
+	private void ShowWornItems(string command, string[] args) {
 		string shirt = "null";
 		string pants = "null";
 		string  boots = "null";
@@ -114,18 +113,18 @@ internal sealed class ModEntry : Mod
 	}
 	
 	
-	private void DD(string arg1, string[] arg2) {
-		monitor.Log("Arg1:" + arg1, LogLevel.Debug);
+	private void DD(string command, string[] args) {
+		monitor.Log("Arg1:" + command, LogLevel.Debug);
 		
-		for (int i = 0; i < arg2.Length; i++) {
-			monitor.Log("arg2:" + arg2[i], LogLevel.Debug);
+		for (int i = 0; i < args.Length; i++) {
+			monitor.Log("arg2:" + args[i], LogLevel.Debug);
 		}
-		if (arg2.Length < 2) {
+		if (args.Length < 2) {
 			monitor.Log("Usage: dd <NPC> <category1/category2>", LogLevel.Error);
 			return;
 		}
 		
-		var dd = "[DynamicDialogueCode " + arg2[0] + " " + arg2[1] + "]";
+		var dd = "[DynamicDialogueCode " + args[0] + " " + args[1] + "]";
 		for (int i=0; i< 1000; i++)
 		monitor.Log(TokenParser.ParseText(dd), LogLevel.Debug);
 	}

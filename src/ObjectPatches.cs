@@ -73,7 +73,7 @@ internal class ObjectPatches {
 				return false;
 			}
 		} catch (System.Exception ex) {
-			Monitor.Log($"StardewCGEvents: Failed in {"prefixDialogBoxDrawBox"}:\n{ex}", LogLevel.Error);
+			Monitor.Log($"StardewCGEvents: Failed in {nameof(prefixDialogBoxDrawBox)}:\n{ex}", LogLevel.Error);
 			return true;
 		}
 		return true;
@@ -84,7 +84,7 @@ internal class ObjectPatches {
 				return false;
 			}
 		} catch (System.Exception ex) {
-			Monitor.Log($"StardewCGEvents: Failed in {"prefixDialogBoxDrawPortrait"}:\n{ex}", LogLevel.Error);
+			Monitor.Log($"StardewCGEvents: Failed in {nameof(prefixDialogBoxDrawPortrait)}:\n{ex}", LogLevel.Error);
 			return true;
 		}
 		return true;
@@ -96,7 +96,7 @@ internal class ObjectPatches {
 				return false;
 			}
 		} catch (System.Exception ex) {
-			Monitor.Log($"StardewCGEvents: Failed in {"prefixReceiveRightClick"}:\n{ex}", LogLevel.Error);
+			Monitor.Log($"StardewCGEvents: Failed in {nameof(prefixReceiveRightClick)}:\n{ex}", LogLevel.Error);
 			return true;
 		}
 		return true;
@@ -112,7 +112,7 @@ internal class ObjectPatches {
 				return false;
 			}
 		} catch (System.Exception ex) {
-			Monitor.Log($"StardewCGEvents: Failed in {"prefixReceiveLeftClick"}:\n{ex}", LogLevel.Error);
+			Monitor.Log($"StardewCGEvents: Failed in {nameof(prefixReceiveLeftClick)}:\n{ex}", LogLevel.Error);
 			return true;
 		}
 		return true;
@@ -130,7 +130,7 @@ internal class ObjectPatches {
 				return false;
 			}
 		} catch (System.Exception ex) {
-			Monitor.Log($"StardewCGEvents: Failed in {"prefixReceiveKeyPress"}:\n{ex}", LogLevel.Error);
+			Monitor.Log($"StardewCGEvents: Failed in {nameof(prefixReceiveKeyPress)}:\n{ex}", LogLevel.Error);
 			return true;
 		}
 		return true;
@@ -141,7 +141,7 @@ internal class ObjectPatches {
 				return false;
 			}
 		} catch (System.Exception ex) {
-			Monitor.Log($"StardewCGEvents: Failed in {"prefixDialogBoxDrawPortrait"}:\n{ex}", LogLevel.Error);
+			Monitor.Log($"StardewCGEvents: Failed in prefixDialogBoxDrawPortrait:\n{ex}", LogLevel.Error);
 			return true;
 		}
 		return true;
@@ -149,17 +149,17 @@ internal class ObjectPatches {
 	public static bool prefixDialogBoxDraw(DialogueBox __instance, SpriteBatch b) {
 		try {
 			if (CGManager.ShowingCg && !CGManager.ShowingVn && CGManager.isHidingTextbox) {
-				if (CGManager.ShouldDrwMouseCursor()) {
+				if (CGManager.ShouldDrawMouseCursor()) {
 					drawHideShowTextButton(b);
 					__instance.drawMouse(b);
 				}
 				return false;
 			} else if (CGManager.ShowingVn) {
 				if (__instance.transitioning || CGManager.fadeTimer > 0) {
-					if (CGManager.ShouldDrwMouseCursor()) __instance.drawMouse(b);
+					if (CGManager.ShouldDrawMouseCursor()) __instance.drawMouse(b);
 					return false;
 				} else if (CGManager.isHidingTextbox) {
-					if (CGManager.ShouldDrwMouseCursor()) {
+					if (CGManager.ShouldDrawMouseCursor()) {
 						drawHideShowTextButton(b);
 						__instance.drawMouse(b);
 					}
@@ -216,13 +216,13 @@ internal class ObjectPatches {
 					if (!__instance.isPortraitBox() && !__instance.isQuestion) {
 						Rectangle rect = new Rectangle(0, Game1.graphics.GraphicsDevice.Viewport.Height - textGradientTexture.Height, Game1.graphics.GraphicsDevice.Viewport.Width, textGradientTexture.Height);
 						b.Draw(textGradientTexture, rect, Color.White);
-						int caligrapherDishWidth = __instance.width;
-						if (caligrapherDishWidth > 1200 && caligrapherDishWidth < 1300) //Magic 100 px difference exception
+						int textWidth = __instance.width;
+						if (textWidth > 1200 && textWidth < 1300) //Magic 100 px difference exception
 						{
-							caligrapherDishWidth = 1200;
+							textWidth = 1200;
 						}
 
-						SpriteText.drawString(b, __instance.getCurrentString(), __instance.x + 8, Game1.graphics.GraphicsDevice.Viewport.Height - 192, __instance.characterIndexInDialogue, caligrapherDishWidth, 999999, 1f, 0.88f, false, -1, "", Color.White);
+						SpriteText.drawString(b, __instance.getCurrentString(), __instance.x + 8, Game1.graphics.GraphicsDevice.Viewport.Height - 192, __instance.characterIndexInDialogue, textWidth, 999999, 1f, 0.88f, false, -1, "", Color.White);
 					}
 				}
 				if (__instance.isPortraitBox() && !__instance.isQuestion) {
@@ -233,16 +233,16 @@ internal class ObjectPatches {
 						var text = __instance.characterDialogue.speaker.name;
 						SpriteText.drawString(b, text.Value, __instance.x - 16, Game1.graphics.GraphicsDevice.Viewport.Height - 192 - 64, 999999, -1, 999999, 1f, 0.88f, false, -1, "", Color.White);
 
-						int caligrapherDishWidth = __instance.width;
-						if (caligrapherDishWidth > 1200 && caligrapherDishWidth < 1300) //Magic 100 px difference exception
+						int textWidth = __instance.width;
+						if (textWidth > 1200 && textWidth < 1300) //Magic 100 px difference exception
 						{
-							caligrapherDishWidth = 1200;
+							textWidth = 1200;
 						}
-						SpriteText.drawString(b, __instance.getCurrentString(), __instance.x + 8, Game1.graphics.GraphicsDevice.Viewport.Height - 192, __instance.characterIndexInDialogue, caligrapherDishWidth, 999999, 1f, 0.88f, false, -1, "", Color.White);
+						SpriteText.drawString(b, __instance.getCurrentString(), __instance.x + 8, Game1.graphics.GraphicsDevice.Viewport.Height - 192, __instance.characterIndexInDialogue, textWidth, 999999, 1f, 0.88f, false, -1, "", Color.White);
 					}
 				}
 				drawHideShowTextButton(b);
-				if (CGManager.ShouldDrwMouseCursor())
+				if (CGManager.ShouldDrawMouseCursor())
 					__instance.drawMouse(b);
 				return false;
 			} else {
@@ -251,7 +251,7 @@ internal class ObjectPatches {
 				}
 			}
 		} catch (System.Exception ex) {
-			Monitor.Log($"StardewCGEvents: Failed in {"prefixDialogBoxDrawPortrait"}:\n{ex}", LogLevel.Error);
+			Monitor.Log($"StardewCGEvents: Failed in prefixDialogBoxDrawPortrait:\n{ex}", LogLevel.Error);
 			return true;
 		}
 		return true;

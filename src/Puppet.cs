@@ -141,8 +141,6 @@ namespace StardewCGEvents
 
             if (t >= 1f)
                 rotating = false;
-
-            return;
         }
 
         public void DoAnimate()
@@ -193,15 +191,13 @@ namespace StardewCGEvents
         public void ChangeScreenSize()
         {
             displayScale = (Game1.uiViewport.Height / 1080.0f) * baseScale;
-            float scale = ((Game1.uiViewport.Height) / 1080.0f) * 1f;
+            float scale = Game1.uiViewport.Height / 1080.0f;
             Rectangle r = new Rectangle(0, 0, 0, 0);
             r.Width = (int)MathF.Round((1920 * scale));
             r.Height = (int)MathF.Round((1080 * scale));
             r.X = (int)Math.Round((Game1.uiViewport.Width - r.Width) / 2.0f);
             r.Y = (int)Math.Round((Game1.uiViewport.Height - r.Height) / 2.0f);
-            displayScale = (Game1.uiViewport.Height / 1080.0f) * baseScale;
 
-            int width1 = (Game1.uiViewport.Width - r.Width);
             int w = Game1.uiViewport.Width / 2;
             int h = Game1.uiViewport.Height / 2;
 
